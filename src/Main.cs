@@ -4,6 +4,9 @@ using BoneLib;
 using BoneLib.BoneMenu;
 using Il2CppSLZ.Marrow;
 
+[assembly: MelonInfo(typeof(Huntsman.Main), "Huntsman", "1.1.0", "Huntsman")]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
+
 namespace Huntsman;
 
 public class Main : MelonMod

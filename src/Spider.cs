@@ -4,7 +4,6 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 using UnityEngine.AI;
 using Vec = UnityEngine.Vector3;
-using M = Huntsman.Mathx;
 
 namespace Huntsman;
 
@@ -1090,11 +1089,11 @@ public class Spider
     /// Goal records the next waypoint as LastGoal; it is then reset to the real destination, so
     /// later logic aims at the final point.
     /// </summary>
-    public float GoTo(Vector3N pos, float frac = -1f, byte ent = 255)
+    public float GoTo(Vector3N pos, float frac = -1f, byte defer = 255)
     {
         if (!pos.Has)
             return float.MaxValue;
-        Vec next = Navigate(pos.V, ent);
+        Vec next = Navigate(pos.V, defer);
         Goal((Vector3N)next, frac);
         LastGoal = pos;
         return Vec.Distance(Pos, pos.V);

@@ -1,18 +1,9 @@
-using Il2CppInterop.Runtime.Attributes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using MelonLoader;
 using Il2CppSLZ.Marrow;
 using BoneLib;
-using Il2CppSLZ.Marrow.AI;
-using Il2CppSLZ.Marrow.Combat;
-using Il2CppSLZ.Marrow.Interaction;
-using Il2CppSLZ.Marrow.Warehouse;
-using Il2CppSLZ.Vehicle;
-using LabFusion.Marrow;
 using LabFusion.Network;
-using LabFusion.RPC;
 using LabFusion.SDK.Modules;
-using LabFusion.Scene;
 using UnityEngine;
 
 namespace Huntsman;
