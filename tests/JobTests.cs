@@ -6,7 +6,7 @@ namespace Huntsman.Tests;
 
 public class JobTests
 {
-    public JobTests() => Host.Start();
+    public JobTests() => Setup.Start();
 
     [Fact]
     public void Load_BuildsTheHuntsmanPageInOrder()
