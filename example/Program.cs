@@ -33,6 +33,7 @@ public static class Host
 
     public static void Boot(bool fusion)
     {
+        if (fusion) Register(typeof(LabFusion.FusionMelon).Assembly);
         Register(typeof(Main).Assembly);
         foreach (MelonMod m in MelonBase.RegisteredMelons) m.OnInitializeMelon();
         BuildLevel();
@@ -105,10 +106,14 @@ public static class Host
     {
         for (int i = 0; i < n; i++)
         {
+            var wall = DateTime.UtcNow;
             Time.deltaTime = Dt;
             Time.time += Dt;
             Respawn();
             foreach (MelonMod m in MelonBase.RegisteredMelons.ToArray()) m.OnUpdate();
+            // While a server is up, frames run at real-time pace so that two peers move together.
+            if (LabFusion.Network.NetworkInfo.HasServer)
+                System.Threading.Thread.Sleep(Math.Max(0, (int)(Dt * 1000 - (DateTime.UtcNow - wall).TotalMilliseconds)));
         }
     }
 
