@@ -76,7 +76,7 @@ public static class Trails
             tests++;
             if (test(from, tr[i])) { wp = tr[i]; idx = i; return true; }
             i -= step;
-            if (tests > 4) step = 3;
+            if (tests > 3) step = 3;
         }
 
         // If every test fails, the method still returns true with the crumb where the walk
