@@ -147,13 +147,16 @@ public static class Host
         _ => "  " + e.ElementName
     };
 
+    /// <summary>The spider's model pieces that stand about it.</summary>
+    public static int PiecesPlaced(Spider s) => UnityEngine.Object.FindObjectsOfType<MeshFilter>()
+        .Count(m => m.transform.parent == s.Root.transform && Vector3.Distance(m.transform.position, s.Pos) < 3f);
+
     static void Status()
     {
         Console.WriteLine($"player: health {Health.curr_Health:0.#}/{Health.max_Health:0.#}, {(Health.alive ? "alive" : "dead")}, {Health.healthMode}, feet at {Head.position - Vector3.up * 1.7f}");
         foreach (var s in Spider.All)
         {
-            int placed = UnityEngine.Object.FindObjectsOfType<MeshFilter>().Count(m => m.transform.parent == s.Root.transform && Vector3.Distance(m.transform.position, s.Pos) < 3f);
-            Console.WriteLine($"spider {s.Id}: {(s.Authority ? "authority" : "mirror")}, {s.PostureState.Name}, {s.Surface}, at {s.Pos}, health {s.Health:0.#}/{s.MaxHealth:0.#}, {placed} pieces placed");
+            Console.WriteLine($"spider {s.Id}: {(s.Authority ? "authority" : "mirror")}, {s.PostureState.Name}, {s.Surface}, at {s.Pos}, health {s.Health:0.#}/{s.MaxHealth:0.#}, {PiecesPlaced(s)} pieces placed");
         }
         if (Spider.All.Count == 0) Console.WriteLine("no spiders");
     }
