@@ -123,7 +123,7 @@ namespace LabFusion.Network
                         var data = r.ReadBytes(r.ReadInt32());
                         inbox.Enqueue(() =>
                         {
-                            if (SDK.Modules.ModuleMessageManager.Handlers.TryGetValue(handler, out var h))
+                            if (ModuleMessageManager.Handlers.TryGetValue(handler, out var h))
                                 h.Handle(new ReceivedMessage { Sender = from, Data = data });
                         });
                     }

@@ -57,11 +57,9 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
-        public T GetComponent<T>() where T : Component => gameObject.GetComponent<T>();
     }
 
-    public class Behaviour : Component { }
-    public class MonoBehaviour : Behaviour { }
+    public class MonoBehaviour : Component { }
 
     /// <summary>World position and rotation only; a parent is kept but not composed.</summary>
     public class Transform : Component
@@ -151,7 +149,7 @@ namespace UnityEngine
 
     public enum AudioRolloffMode { Logarithmic, Linear }
 
-    public class AudioSource : Behaviour
+    public class AudioSource : Component
     {
         public float spatialBlend { get; set; }
         public AudioRolloffMode rolloffMode { get; set; }
