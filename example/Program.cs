@@ -38,7 +38,7 @@ public static class Host
         foreach (MelonMod m in MelonBase.RegisteredMelons) m.OnInitializeMelon();
         BuildLevel();
         BuildPlayer();
-        Hooking.OnLevelLoaded?.Invoke(new LevelInfo { title = "Boxes" });
+        Hooking.OnLevelLoaded?.Invoke(new LevelInfo());
         Frames(1);
     }
 
@@ -136,9 +136,6 @@ public static class Host
         }
     }
 
-    public static Element Find(string name)
-        => Page.Root.Elements.OfType<Page>().SelectMany(p => p.Elements).FirstOrDefault(e => e.ElementName == name);
-
     static string Describe(Element e) => e switch
     {
         FunctionElement => $"  [{e.ElementName}]",
@@ -180,7 +177,7 @@ public static class Host
                 }
                 return true;
             case "press" or "up" or "down" or "toggle":
-                var el = Find(arg);
+                var el = Page.Root.Elements.OfType<Page>().SelectMany(p => p.Elements).FirstOrDefault(e => e.ElementName == arg);
                 if (el == null) { Console.WriteLine($"no element '{arg}'"); return true; }
                 if (w[0] == "press" && el is FunctionElement f) f.Press();
                 else if (w[0] == "up" && el is NumberElement n) n.Increase();
@@ -209,7 +206,7 @@ public static class Host
                 return true;
             case "reload":
                 Hooking.OnLevelUnloaded?.Invoke();
-                Hooking.OnLevelLoaded?.Invoke(new LevelInfo { title = "Boxes" });
+                Hooking.OnLevelLoaded?.Invoke(new LevelInfo());
                 Console.WriteLine("level reloaded");
                 return true;
             case "status":

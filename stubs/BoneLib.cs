@@ -7,10 +7,7 @@ using UnityEngine;
 
 namespace BoneLib
 {
-    public class LevelInfo
-    {
-        public string title;
-    }
+    public class LevelInfo { }
 
     /// <summary>Raised by the host.</summary>
     public static class Hooking

@@ -41,9 +41,7 @@ namespace MelonLoader
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
     public class MelonGameAttribute : Attribute
     {
-        public string Developer { get; }
-        public string Name { get; }
-        public MelonGameAttribute(string developer, string name) { Developer = developer; Name = name; }
+        public MelonGameAttribute(string developer, string name) { }
     }
 
     public static class MelonLogger

@@ -1,6 +1,6 @@
 // Stands in for UnityEngine's objects, the renderer's holders and the audio device here; it is not
-// Unity. Scene objects live in a plain list; meshes, materials, textures and shaders only keep what
-// they are given, and an AudioSource prints what it plays.
+// Unity. Scene objects live in a plain list; meshes keep what they are given, materials and textures
+// draw nothing, and an AudioSource prints what it plays.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -104,14 +104,13 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        readonly Dictionary<string, object> props = new();
         public Shader shader { get; set; }
         public Material(Shader s) { shader = s; }
         public bool HasProperty(string n) => true;
-        public void SetTexture(string n, Texture2D t) => props[n] = t;
-        public void SetColor(string n, Color c) => props[n] = c;
-        public void SetFloat(string n, float f) => props[n] = f;
-        public void EnableKeyword(string k) => props[k] = true;
+        public void SetTexture(string n, Texture2D t) { }
+        public void SetColor(string n, Color c) { }
+        public void SetFloat(string n, float f) { }
+        public void EnableKeyword(string k) { }
     }
 
     public enum TextureFormat { RGBA32 = 4 }
@@ -119,7 +118,6 @@ namespace UnityEngine
 
     public class Texture2D : Object
     {
-        public byte[] Encoded;
         public TextureWrapMode wrapMode { get; set; }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear) { }
         public void SetPixel(int x, int y, Color c) { }
@@ -128,7 +126,7 @@ namespace UnityEngine
 
     public static class ImageConversion
     {
-        public static bool LoadImage(Texture2D t, byte[] data) { t.Encoded = data; return true; }
+        public static bool LoadImage(Texture2D t, byte[] data) => true;
     }
 
     // ---- the audio device ------------------------------------------------------------------------
