@@ -78,6 +78,7 @@ public class Spider
     private float squeezeUntil;
     public float StuckTime;
     private float solidTime;
+    private bool solidStep;
     private float airTime;
     private float nextGood;
     private float swinT;
@@ -929,6 +930,7 @@ public class Spider
             WantSpeed = Mathf.Max(WantSpeed, RunSpeed * 0.6f);
         }
 
+        solidStep = false;
         if (Air)
             AirStep(dt);
         else
@@ -1293,6 +1295,7 @@ public class Spider
                 // builds up in solidTime until AntiStuck teleports.
                 MemStuck++;
                 solidTime += dt;
+                solidStep = true;
                 next = start + up * 0.0508f;
             }
         }
@@ -1523,7 +1526,9 @@ public class Spider
         else
         {
             airTime = 0f;
-            solidTime = Mathf.Max(0f, solidTime - dt);
+            // Time inside geometry wears off only on ticks whose step started clear.
+            if (!solidStep)
+                solidTime = Mathf.Max(0f, solidTime - dt);
             // Every 0.5 s on the ground, a hull-free position is kept as the fallback spot for
             // Unstick.
             if (now > nextGood)

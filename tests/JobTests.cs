@@ -139,6 +139,14 @@ public class JobTests
         Host.Goto(Host.Start - Vector3.forward * 8f);
         float d0 = Vector3.Distance(s.Pos, Host.Head.position);
         Assert.True(FramesUntil(120, () => !States.CalmGroups.Contains(s.St.Group) && Vector3.Distance(s.Pos, Host.Head.position) < d0 - 1f));
+
+        // A post beside a spider walking on the floor starts every step inside geometry: after
+        // 0.4 s of that the spider is put somewhere free.
+        Assert.True(FramesUntil(300, () => !s.Air && s.Speed > 1f));
+        var post = Host.Box("post", s.Pos + Vector3.right * 0.1f, new Vector3(0.05f, 3, 0.05f));
+        var stuckAt = s.Pos;
+        try { Assert.True(FramesUntil(40, () => Vector3.Distance(s.Pos, stuckAt) > 0.3f)); }
+        finally { UnityEngine.Object.Destroy(post); }
     }
 
     [Fact]
