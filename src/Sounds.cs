@@ -24,7 +24,10 @@ namespace Huntsman
 
         public static void Load()
         {
-            // Clearing first means a reload drops clips whose files have been removed.
+            // Clearing first means a reload drops clips whose files have been removed. The old clips
+            // are kept from unloading, so each is destroyed first.
+            foreach (List<AudioClip> old in clips.Values)
+                foreach (AudioClip c in old) UnityEngine.Object.Destroy(c);
             clips.Clear();
             try
             {
