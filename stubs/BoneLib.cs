@@ -37,8 +37,7 @@ namespace BoneLib.BoneMenu
     public abstract class Element
     {
         public string ElementName { get; }
-        public Color ElementColor { get; }
-        protected Element(string name, Color color) { ElementName = name; ElementColor = color; }
+        protected Element(string name, Color color) { ElementName = name; }
     }
 
     public class FunctionElement : Element

@@ -136,10 +136,9 @@ namespace UnityEngine
         float[] data = Array.Empty<float>();
         public int samples { get; private set; }
         public int channels { get; private set; }
-        public int frequency { get; private set; }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-            => new() { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
+            => new() { name = name, samples = lengthSamples, channels = channels };
 
         public bool SetData(float[] d, int offsetSamples) { data = d.ToArray(); return true; }
         public bool GetData(float[] d, int offsetSamples) { Array.Copy(data, 0, d, 0, Math.Min(d.Length, data.Length)); return true; }
