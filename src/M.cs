@@ -1,9 +1,3 @@
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using MelonLoader;
-using Il2CppSLZ.Marrow;
-using BoneLib;
-using LabFusion.Network;
-using LabFusion.SDK.Modules;
 using UnityEngine;
 
 namespace Huntsman;

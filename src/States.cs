@@ -1,11 +1,4 @@
 using System.Collections.Generic;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using MelonLoader;
-using Il2CppSLZ.Marrow;
-using BoneLib;
-using LabFusion.Network;
-using LabFusion.SDK.Modules;
-using UnityEngine;
 
 namespace Huntsman;
 

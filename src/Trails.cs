@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using MelonLoader;
-using BoneLib;
 using UnityEngine;
 
 namespace Huntsman;
