@@ -74,7 +74,7 @@ namespace Huntsman
             X("flee_ceiling", NoClimb);
             T("flee_ceiling", (s,sd) => s.SetState(s.Fleeing ? "flee_sprint" : "flee_hide"));
 
-            E("flee_hide", (s,sd) => sd.P = s.FindCover(Tgt(s, out var t) ? t.Head : (Vector3N) s.ThreatPos(), 500 * U));
+            E("flee_hide", (s,sd) => sd.P = s.FindCover(Tgt(s, out var t) ? t.Head : s.ThreatPos(), 500 * U));
             B("flee_hide", (s,sd,dt) => {if (sd.P.Has) s.GoTo(sd.P);});
             T("flee_hide", (s,sd) => s.SetState("flee_recover"));
 

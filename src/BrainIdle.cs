@@ -103,9 +103,7 @@ namespace Huntsman
             {
                 if (s.Surface == "ceiling") {sd.P = s.RandomSpot(300 * U); return;}
                 Vector3N cp = s.FindCeilingAbove(s.Pos, 420 * U);
-                // This converts a plain position to Vector3N so both branches of the conditional
-                // have the same type.
-                sd.P = cp.Has ? cp : (Vector3N) s.RandomSpot(300 * U);
+                sd.P = cp.Has ? cp : s.RandomSpot(300 * U);
             });
             B("wander_ceiling_crawl", (s,sd,dt) =>
             {

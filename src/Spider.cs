@@ -495,7 +495,7 @@ public class Spider
             SolveLeg(rest, leg.J, hip, foot, bu);
             Vec normal = M.SCross(leg.J[5] - leg.J[0], bu);
             // A degenerate leg plane falls back to the body's forward, signed by side.
-            leg.Normal = normal.sqrMagnitude > 1e-08f ? normal.normalized : bf * (float)rest.Side;
+            leg.Normal = normal.sqrMagnitude > 1e-08f ? normal.normalized : bf * rest.Side;
         }
 
         for (int p = 0; p < 2; p++)
@@ -546,7 +546,7 @@ public class Spider
     {
         TraceResult tr = Trace.Line(pos, pos + Vec.up * maxH);
         if (tr.Hit && tr.Normal.y < -0.6f)
-            return (Vector3N)tr.HitPos;
+            return tr.HitPos;
         return Vector3N.None;
     }
 
@@ -561,7 +561,7 @@ public class Spider
             TraceResult tr = Trace.Line(from, from + dir * maxDist);
             if (tr.Hit && Mathf.Abs(tr.Normal.y) < 0.4f && tr.Fraction < bestFrac)
             {
-                best = (Vector3N)tr.HitPos;
+                best = tr.HitPos;
                 normal = tr.Normal;
                 bestFrac = tr.Fraction;
             }
@@ -592,7 +592,7 @@ public class Spider
                 float d = (spot - Pos).sqrMagnitude;
                 if (d < bestDist)
                 {
-                    best = (Vector3N)spot;
+                    best = spot;
                     bestDist = d;
                 }
             }
@@ -614,7 +614,7 @@ public class Spider
                 // 0.254 and 1.118 m count.
                 float gap = ceiling.Fraction * 120f * U;
                 if (ceiling.Hit && gap < 1.1176f && gap > 0.254f)
-                    return (Vector3N)(floor + Vec.up * (gap * 0.5f));
+                    return floor + Vec.up * (gap * 0.5f);
             }
         }
         return Vector3N.None;
@@ -778,7 +778,7 @@ public class Spider
             float d = (t.Feet - Pos).sqrMagnitude;
             if (d < best)
             {
-                nearest = (Vector3N)t.Center;
+                nearest = t.Center;
                 best = d;
             }
         }
@@ -926,7 +926,7 @@ public class Spider
         // along the detour direction at no less than 60% of run speed.
         if (now < detourUntil && !Dead)
         {
-            MoveGoal = (Vector3N)(Pos + detour * 5.588f);
+            MoveGoal = Pos + detour * 5.588f;
             WantSpeed = Mathf.Max(WantSpeed, RunSpeed * 0.6f);
         }
 
@@ -995,7 +995,7 @@ public class Spider
 
     public void Face(Vec pos)
     {
-        FacePos = (Vector3N)pos;
+        FacePos = pos;
     }
 
     public void Stop()
@@ -1020,17 +1020,17 @@ public class Spider
             return navPoint.V;
 
         navNext = now + 0.25f;
-        navGoal = (Vector3N)goal;
+        navGoal = goal;
         if (ClearPath(Pos, goal))
         {
-            navPoint = (Vector3N)goal;
+            navPoint = goal;
             navPath = null;
             return goal;
         }
 
-        if (ent != 255 && Trails.Waypoint(ent, Pos, new Func<Vec, Vec, bool>(ClearPath), 10, out Vec waypoint, out int _))
+        if (ent != 255 && Trails.Waypoint(ent, Pos, ClearPath, 10, out Vec waypoint, out int _))
         {
-            navPoint = (Vector3N)waypoint;
+            navPoint = waypoint;
             return waypoint;
         }
 
@@ -1045,11 +1045,11 @@ public class Spider
             // exact goal.
             while (navPath.Count > 1 && (Pos - navPath[0]).sqrMagnitude < 3.161284f)
                 navPath.RemoveAt(0);
-            navPoint = (Vector3N)navPath[0];
+            navPoint = navPath[0];
             return navPath[0];
         }
 
-        navPoint = (Vector3N)goal;
+        navPoint = goal;
         return goal;
     }
 
@@ -1096,7 +1096,7 @@ public class Spider
         if (!pos.Has)
             return float.MaxValue;
         Vec next = Navigate(pos.V, defer);
-        Goal((Vector3N)next, frac);
+        Goal(next, frac);
         LastGoal = pos;
         return Vec.Distance(Pos, pos.V);
     }
@@ -1105,7 +1105,7 @@ public class Spider
     {
         if (!Targets.TryGet(id, out Target target))
             return float.MaxValue;
-        float dist = GoTo((Vector3N)target.Center, frac, id);
+        float dist = GoTo(target.Center, frac, id);
         MaybeDropOnto(target.Center);
         return dist;
     }
@@ -1464,10 +1464,10 @@ public class Spider
             if (!HullFree(c))
                 continue;
             if (!spot.Has)
-                spot = (Vector3N)c;
+                spot = c;
             if (Unseen(c))
             {
-                spot = (Vector3N)c;
+                spot = c;
                 break;
             }
         }
@@ -1579,7 +1579,7 @@ public class Spider
 
         stuckLvl++;
         Main.Debug($"spider {Id} stuck level {stuckLvl} in {StateName}");
-        Vector3N avoid = hasMoveDir ? (Vector3N)moveDir : Vector3N.None;
+        Vector3N avoid = hasMoveDir ? moveDir : Vector3N.None;
         if (stuckLvl == 1)
         {
             PreferClimb = !PreferClimb;
@@ -1596,7 +1596,7 @@ public class Spider
         }
         if (stuckLvl == 3)
         {
-            detour = OpenDirection(avoid.Has ? (Vector3N)(-avoid.V) : Vector3N.None);
+            detour = OpenDirection(avoid.Has ? -avoid.V : Vector3N.None);
             detourUntil = now + 1.4f;
             return;
         }
@@ -1753,14 +1753,14 @@ public class Spider
             TargetVisible = CanSee(target);
             if (TargetVisible)
             {
-                LastSeenPos = (Vector3N)target.Center;
+                LastSeenPos = target.Center;
                 LastSeenTime = now;
             }
             Watched = TargetVisible && IsWatchedBy(target, Pos);
             // Seeds LastSeenPos with the target's position even when it is not visible, so search
             // states always have a point to go to.
             if (!LastSeenPos.Has)
-                LastSeenPos = (Vector3N)target.Center;
+                LastSeenPos = target.Center;
             LastTarget = current;
         }
 
@@ -1776,11 +1776,11 @@ public class Spider
             if (current == 255 && ValidTarget(noise.Source))
             {
                 Target = noise.Source;
-                TargetHeard = (Vector3N)noise.Pos;
+                TargetHeard = noise.Pos;
                 return;
             }
             if (current != 255 && noise.Source == current)
-                TargetHeard = (Vector3N)noise.Pos;
+                TargetHeard = noise.Pos;
         }
     }
 
