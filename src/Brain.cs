@@ -130,11 +130,11 @@ namespace Huntsman
         private static (Vector3N,byte) SqueezeGoal(Spider s)
         {
             // A target that is out of sight is still steered at while inside the squeeze group.
-            // Otherwise the goal falls back to SqueezeGoal or LastGoal, and 255 is passed as the
-            // defer id in place of a target.
+            // Otherwise the goal falls back to SqueezeGoal or LastGoal, and Targets.None is passed
+            // as the defer id in place of a target.
             if (Tgt(s, out var t) && (s.TargetVisible || s.St.Group == "squeeze"))
                 return (t.Center, s.Target);
-            return (s.SqueezeGoal.Has ? s.SqueezeGoal : s.LastGoal, 255);
+            return (s.SqueezeGoal.Has ? s.SqueezeGoal : s.LastGoal, Targets.None);
         }
 
         private static System.Action<Spider,SD,float> AmbushWait(string kind)

@@ -200,11 +200,11 @@ namespace Huntsman
             });
             T("track_listen", (s,sd) =>
             {
-                // After 30 s without a sighting, the spider gives up. Setting the target to 255
-                // clears the target, and the last seen spot is cleared as well.
+                // After 30 s without a sighting, the spider gives up. Setting the target to
+                // Targets.None clears the target, and the last seen spot is cleared as well.
                 if (M.Now - s.LastSeenTime > 30f)
                 {
-                    s.Target = 255; s.LastSeenPos = Vector3N.None;   // give up the hunt entirely
+                    s.Target = Targets.None; s.LastSeenPos = Vector3N.None;   // give up the hunt entirely
                     s.SetState(M.Chance(0.5f) ? "ambush_select" : "wander_walk");
                     return;
                 }

@@ -12,9 +12,9 @@ namespace Huntsman
             {
                 if (!Tgt(s, out var t)) {s.Hunt(); return;}
                 s.SetState("pounce_leap");
-                // The leap aims 0.25 s ahead of the target. Max(1, 1.18) always gives 1.18, so the
-                // leap speed is about 678.5 units.
-                s.Leap(t.Center + t.Vel * 0.25f, 575 * U * Mathf.Max(1f, 1.18f));
+                // The leap aims 0.25 s ahead of the target. Max(1, SpeedMult) always gives
+                // SpeedMult, so the leap speed is about 678.5 units.
+                s.Leap(t.Center + t.Vel * 0.25f, 575 * U * Mathf.Max(1f, Spider.SpeedMult));
                 s.Emit("pounce", 0.6f, 0.9f, 1.1f);
             });
 

@@ -189,6 +189,6 @@ public class HuntsmanMessage : ModuleMessageHandler
     protected override void OnHandleMessage(ReceivedMessage received)
     {
         var d = received.ReadData<HuntsmanData>();
-        Main.OnNetMessage(d.M, received.Sender ?? 255);
+        Main.OnNetMessage(d.M, received.Sender ?? Targets.None);
     }
 }

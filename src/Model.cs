@@ -97,7 +97,7 @@ namespace Huntsman
                     {
                         // Positions are stored in model units and scaled to metres here, so 10
                         // units become 0.254 m, the same scale as Skeleton.U.
-                        Vector3 vWorld = new Vector3(br.ReadSingle(), br.ReadSingle(), br.ReadSingle()) * 0.0254f;
+                        Vector3 vWorld = new Vector3(br.ReadSingle(), br.ReadSingle(), br.ReadSingle()) * Skeleton.U;
                         Vector3 nWorld = new Vector3(br.ReadSingle(), br.ReadSingle(), br.ReadSingle());
                         float u = br.ReadSingle(), vv = br.ReadSingle();
                         Vector3 tWorld = new Vector3(br.ReadSingle(), br.ReadSingle(), br.ReadSingle());

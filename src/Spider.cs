@@ -39,11 +39,11 @@ public class Spider
     public bool Dead, Airborne;
     public float BodyHeight;
 
-    public byte Target = 255;
-    public byte LastTarget = 255;
+    public byte Target = Targets.None;
+    public byte LastTarget = Targets.None;
     public float Health, MaxHealth;
     public float LastHurt = -100;
-    public byte LastAttacker = 255;
+    public byte LastAttacker = Targets.None;
 
     private readonly Snap[] snaps = new Snap[3];
     private int snapCount;
@@ -907,7 +907,7 @@ public class Spider
             Transient("fall_airborne");
         // A calm state (idle or wander) hands off to stalking as soon as Perceive has picked a
         // target.
-        if (States.CalmGroups.Contains(St.Group) && Target != 255)
+        if (States.CalmGroups.Contains(St.Group) && Target != Targets.None)
             SetState("stalk_assess");
 
         // Behave or its callbacks may call SetState. The serial check keeps a state that was just
@@ -1028,7 +1028,7 @@ public class Spider
             return goal;
         }
 
-        if (ent != 255 && Trails.Waypoint(ent, Pos, ClearPath, 10, out Vec waypoint, out int _))
+        if (ent != Targets.None && Trails.Waypoint(ent, Pos, ClearPath, 10, out Vec waypoint, out int _))
         {
             navPoint = waypoint;
             return waypoint;
@@ -1091,7 +1091,7 @@ public class Spider
     /// Goal records the next waypoint as LastGoal; it is then reset to the real destination, so
     /// later logic aims at the final point.
     /// </summary>
-    public float GoTo(Vector3N pos, float frac = -1f, byte defer = 255)
+    public float GoTo(Vector3N pos, float frac = -1f, byte defer = Targets.None)
     {
         if (!pos.Has)
             return float.MaxValue;
@@ -1435,7 +1435,7 @@ public class Spider
         Main.Debug($"spider {Id} unstick: {reason}");
         var candidates = new List<Vec>();
 
-        if (Target != 255 && Targets.TryGet(Target, out Target target))
+        if (Target != Targets.None && Targets.TryGet(Target, out Target target))
         {
             List<Vec> trail = Trails.Get(Target);
             if (trail != null)
@@ -1696,7 +1696,7 @@ public class Spider
 
     public bool ValidTarget(byte id)
     {
-        return id != 255 && !Targets.Immune(id) && Targets.TryGet(id, out _);
+        return id != Targets.None && !Targets.Immune(id) && Targets.TryGet(id, out _);
     }
 
     private bool CanSee(Target t)
@@ -1723,8 +1723,8 @@ public class Spider
             return;
         nextPerceive = now + 0.15f;
 
-        byte current = ValidTarget(Target) ? Target : (byte)255;
-        byte best = 255;
+        byte current = ValidTarget(Target) ? Target : Targets.None;
+        byte best = Targets.None;
         float bestDist = float.MaxValue;
         foreach (Target t in Targets.All)
         {
@@ -1748,7 +1748,7 @@ public class Spider
         TargetVisible = false;
         Watched = false;
         TargetHeard = Vector3N.None;
-        if (current != 255 && Targets.TryGet(current, out Target target))
+        if (current != Targets.None && Targets.TryGet(current, out Target target))
         {
             TargetVisible = CanSee(target);
             if (TargetVisible)
@@ -1773,13 +1773,13 @@ public class Spider
             HasHeardNoise = true;
             // A heard noise only picks the target when none is held. It returns early, so
             // TargetVisible stays false for this tick.
-            if (current == 255 && ValidTarget(noise.Source))
+            if (current == Targets.None && ValidTarget(noise.Source))
             {
                 Target = noise.Source;
                 TargetHeard = noise.Pos;
                 return;
             }
-            if (current != 255 && noise.Source == current)
+            if (current != Targets.None && noise.Source == current)
                 TargetHeard = noise.Pos;
         }
     }

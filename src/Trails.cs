@@ -38,7 +38,7 @@ public static class Trails
             }
             var speed = M.Flat(t.Vel).magnitude;
             if (speed > 2.5f)
-                AddNoise(t.Feet, (speed > 4.5f ? 900 : 450) * 0.0254f, t.Id);
+                AddNoise(t.Feet, (speed > 4.5f ? 900 : 450) * Skeleton.U, t.Id);
         }
     }
 
