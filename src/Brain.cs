@@ -178,11 +178,11 @@ namespace Huntsman
                 if (!Tgt(s, out var t)) {s.Hunt(); return;}
                 if (s.Watched) {s.SetState("stalk_freeze"); return;}
                 if (s.StrikeCheck(false)) return;
-                Vector3 toSpd = M.Flat(t.Aim).normalized;
-                Vector3 right = Vector3.Cross(Vector3.up, toSpd);
+                Vector3 facing = M.Flat(t.Aim).normalized;
+                Vector3 right = Vector3.Cross(Vector3.up, facing);
                 // The flank point is 280 units to the target's side, measured against its flat
                 // aim, plus 60 units back and 30 units up. Side is -1 for left and +1 for right.
-                Vector3 p = t.Feet + right * side * 280 * U - toSpd * 60 * U + Vector3.up * 30 * U;
+                Vector3 p = t.Feet + right * side * 280 * U - facing * 60 * U + Vector3.up * 30 * U;
                 if (s.GoTo(p, defer: s.Target) < 60 * U) {s.SetState("stalk_close"); return;}
                 if (s.CheckSqueeze()) return;
                 s.CheckStuck(null);

@@ -238,9 +238,8 @@ namespace Huntsman
                 Tgt(s, out var t);
                 // The spider aims at the target's feet. dz and dxy are the vertical and flat
                 // distances to that point.
-                Vector3 eye = t.Feet;
-                float dz = eye.y - s.Pos.y;
-                float dxy = M.Flat(eye - s.Pos).magnitude;
+                float dz = t.Feet.y - s.Pos.y;
+                float dxy = M.Flat(t.Feet - s.Pos).magnitude;
                 // A ledge climb needs the target more than 120 units above and less than 260 units
                 // away on the flat. A drop-down needs it more than 160 units below, with the
                 // spider on the floor.
@@ -256,7 +255,7 @@ namespace Huntsman
                     // When stuck, the spider jumps only for a rise between 40 and 300 units from
                     // the floor. Any other case is treated as a gap to squeeze through.
                     if (s.Surface == "floor" && dz > 40 * U && dz < 300 * U)
-                        s.SetState("jump_up", new SD{ P = eye });
+                        s.SetState("jump_up", new SD{ P = t.Feet });
                     else s.SetState("squeeze_sideways");});
             });
             T("chase_sprint", (s,sd) => s.SetState(s.TargetVisible

@@ -202,11 +202,11 @@ public static class States
         ceilRun.H = 0.75f;
         ceilRun.Gait = 1.6f;
         ceilRun.Stride = 1.3f;
-        var ledge       = S("chase_cut_corner", "chase", 1,   2);
-        ledge.Speed = 1.0f;
-        ledge.H = 0.85f;
-        ledge.Gait = 1.6f;
-        ledge.Stride = 1.3f;
+        var cutCorner   = S("chase_cut_corner", "chase", 1,   2);
+        cutCorner.Speed = 1.0f;
+        cutCorner.H = 0.85f;
+        cutCorner.Gait = 1.6f;
+        cutCorner.Stride = 1.3f;
         // climb_ledge sets no Stride and keeps the default.
         var climbLedge  = S("chase_climb_ledge", "chase", 1,   3);
         climbLedge.Speed = 0.9f;
