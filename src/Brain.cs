@@ -7,8 +7,6 @@ namespace Huntsman
     public static partial class Brain
     {
         private const float U = 0.0254f;
-        private const float S = 1.22f;
-        private const float SPD = 0.5f * U;
 
         /// <summary>
         /// The static constructor runs every Init* step in this order, and each one looks states up

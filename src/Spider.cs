@@ -20,7 +20,6 @@ public class Spider
     public const float SPD = 0.0127f;
     public const float BaseRunSpeed = 10.414f;
 
-    private const float S = 1.22f;
     private const float U = 0.0254f;
     private const float Gravity = 15f;
     private const float HullR = 0.2286f;
@@ -81,10 +80,10 @@ public class Spider
     private bool solidStep;
     private float airTime;
     private float nextGood;
-    private float swinT;
+    private float windowStart;
     private float detourUntil;
-    private bool swin;
-    private Vec swinPos;
+    private bool windowOpen;
+    private Vec windowPos;
     private Vec detour;
     private Vec goodPos;
     private bool hasGood;
@@ -130,7 +129,7 @@ public class Spider
     private Vec bLb;
     private Vec bUb;
 
-    private static readonly Vector2[] P2 = new Vector2[4];
+    private static readonly Vector2[] IkPoints = new Vector2[4];
 
     // Body-local point and offset -> world.
     private Vec BodyW(Vec v) => bodyPos + bFb * ((v.x - Skeleton.Body.x) * Scale)
@@ -182,9 +181,9 @@ public class Spider
         }
         Vec side = M.SCross(ub, fwd);
 
-        Vector2[] p = P2;
+        Vector2[] p = IkPoints;
         for (int i = 0; i < 4; i++)
-            p[i] = rest.IkP[i] * S;
+            p[i] = rest.IkP[i] * Scale;
 
         var goal = new Vector2(dist, rise);
         for (int iter = 0; iter < 12; iter++)
@@ -201,7 +200,7 @@ public class Spider
                     len = 1f;
                     seg = new Vector2(0f, 1f);
                 }
-                p[i] = p[i + 1] + seg / len * (rest.IkLen[i] * S);
+                p[i] = p[i + 1] + seg / len * (rest.IkLen[i] * Scale);
             }
             p[0] = Vector2.zero;
             for (int i = 0; i < 3; i++)
@@ -213,7 +212,7 @@ public class Spider
                     len = 1f;
                     seg = new Vector2(1f, 0f);
                 }
-                p[i + 1] = p[i] + seg / len * (rest.IkLen[i] * S);
+                p[i + 1] = p[i] + seg / len * (rest.IkLen[i] * Scale);
             }
             if ((p[3] - goal).sqrMagnitude < 6.4515993e-06f)
                 break;
@@ -243,7 +242,7 @@ public class Spider
 
         void Put(int j, float along, float height)
         {
-            outJ[j] = hipW + fwd * along + ub * height + side * (shape[j].y * S);
+            outJ[j] = hipW + fwd * along + ub * height + side * (shape[j].y * Scale);
         }
 
         Put(0, 0f, 0f);
@@ -251,8 +250,8 @@ public class Spider
         Put(2, p[2].x, p[2].y);
         for (int j = 3; j < 6; j++)
         {
-            float lx = rest.Low[j].x * S;
-            float ly = rest.Low[j].y * S;
+            float lx = rest.Low[j].x * Scale;
+            float ly = rest.Low[j].y * Scale;
             Put(j, p[2].x + lx * cos - ly * sin, p[2].y + lx * sin + ly * cos);
         }
     }
@@ -341,9 +340,9 @@ public class Spider
         bl = M.RotS(bl, bf, roll);
         bu = M.RotS(bu, bf, roll);
 
-        float bob = Mathf.Sin(a.Phase * Mathf.PI * 4f) * 0.7f * S * U * Mathf.Min(units / 250f, 1f)
-                  + Mathf.Sin(now * 2.1f) * 0.3f * S * U;
-        bodyPos = pos + bu * bob + M.VectorRand() * (tremble * 0.5f * S * U);
+        float bob = Mathf.Sin(a.Phase * Mathf.PI * 4f) * 0.7f * Scale * U * Mathf.Min(units / 250f, 1f)
+                  + Mathf.Sin(now * 2.1f) * 0.3f * Scale * U;
+        bodyPos = pos + bu * bob + M.VectorRand() * (tremble * 0.5f * Scale * U);
         bFb = bf;
         bLb = bl;
         bUb = bu;
@@ -383,8 +382,8 @@ public class Spider
             float sy = rest.Hip.y + (rest.Tip.y - rest.Hip.y) * a.Spread;
             // The ideal spot leads by 60% of a step's travel, so feet land ahead of the moving
             // body.
-            Vec ideal = ground + fwd * ((sx - body.x) * S) + left * ((sy - body.y) * S) + a.Vel * (stepDur * 0.6f);
-            float reach = rest.Reach * S;
+            Vec ideal = ground + fwd * ((sx - body.x) * Scale) + left * ((sy - body.y) * Scale) + a.Vel * (stepDur * 0.6f);
+            float reach = rest.Reach * Scale;
             Vec want = ideal;
             bool free = false;
 
@@ -398,23 +397,23 @@ public class Spider
                 Vec outward = ideal - ground;
                 outward -= up * Vec.Dot(outward, up);
                 want = hip + outward.normalized * (reach * 0.7f) - bu * (reach * 0.12f)
-                     + bu * (Mathf.Sin(now * 13f + i) * 4f * S * U);
+                     + bu * (Mathf.Sin(now * 13f + i) * 4f * Scale * U);
                 free = true;
             }
             else if (rest.Index == 0 && a.Lift > 0.05f || rest.Index == 1 && a.Lift > 0.6f)
             {
                 float lift = rest.Index == 0 ? a.Lift : (a.Lift - 0.6f) * 2.5f;
-                float full = rest.Full * S;
+                float full = rest.Full * Scale;
                 Vec raised = hip + bf * (full * 0.72f) + bl * (rest.Side * full * 0.2f) + bu * (full * 0.5f)
-                           + bu * (Mathf.Sin(now * 5f + i) * 3f * S * U)
-                           + bf * (Mathf.Sin(now * 3.7f + i * 2) * 2f * S * U);
+                           + bu * (Mathf.Sin(now * 5f + i) * 3f * Scale * U)
+                           + bf * (Mathf.Sin(now * 3.7f + i * 2) * 2f * Scale * U);
                 want = Vec.Lerp(ideal, raised, Mathf.Min(lift, 1f));
                 free = lift > 0.15f;
             }
             else if (rest.Index == 0 && rest.Side == 1 && a.Reach > 0.05f)
             {
                 want = Vec.Lerp(ideal, hip + bf * (reach * 0.92f) - bu * (height * 0.25f)
-                                      + bl * (Mathf.Sin(now * 1.3f) * 3f * S * U), a.Reach);
+                                      + bl * (Mathf.Sin(now * 1.3f) * 3f * Scale * U), a.Reach);
                 free = a.Reach > 0.2f;
             }
 
@@ -465,7 +464,7 @@ public class Spider
                         // mid-step.
                         float eased = t * t * (3f - 2f * t);
                         leg.Foot = Vec.Lerp(leg.From, leg.To, eased)
-                                 + bu * (Mathf.Sin(t * Mathf.PI) * S * U * (5f + Mathf.Min(units, 900f) * 0.012f));
+                                 + bu * (Mathf.Sin(t * Mathf.PI) * Scale * U * (5f + Mathf.Min(units, 900f) * 0.012f));
                     }
                 }
                 else if (off > stride || overreached || !leg.Planted)
@@ -490,7 +489,7 @@ public class Spider
 
             Vec foot = leg.Foot;
             if (rest.Index == 0 && rest.Side == -1 && a.Tap > 0.05f && !leg.Stepping)
-                foot += bu * (Mathf.Max(0f, Mathf.Sin(now * 9f)) * 5f * S * U * a.Tap);
+                foot += bu * (Mathf.Max(0f, Mathf.Sin(now * 9f)) * 5f * Scale * U * a.Tap);
 
             SolveLeg(rest, leg.J, hip, foot, bu);
             Vec normal = M.SCross(leg.J[5] - leg.J[0], bu);
@@ -509,11 +508,11 @@ public class Spider
             Vec root = BodyW(joints[0]);
             Vec seg1 = M.RotS(DirW(joints[1] - joints[0]), bl, raise);
             seg1 = M.RotS(seg1, bu, side * 0.12f * Mathf.Sin(now * 3.1f + side) * a.Palps);
-            Vec mid = root + seg1 * S;
+            Vec mid = root + seg1 * Scale;
             Vec seg2 = M.RotS(DirW(joints[2] - joints[1]), bl, raise * 1.4f + 0.2f * Mathf.Sin(now * 5f + side) * a.Palps);
             outJ[0] = root;
             outJ[1] = mid;
-            outJ[2] = mid + seg2 * S;
+            outJ[2] = mid + seg2 * Scale;
         }
 
         float abTilt = a.Abdomen * 0.45f + Mathf.Sin(now * 1.7f) * 0.03f + (Dead ? 0.15f : 0f);
@@ -1490,7 +1489,7 @@ public class Spider
         Vel = Vec.zero;
         StuckTime = 0f;
         solidTime = 0f;
-        swin = false;
+        windowOpen = false;
         navPoint = Vector3N.None;
         navPath = null;
         ApplyOrientation();
@@ -1549,28 +1548,28 @@ public class Spider
                           && (MoveGoal.V - Pos).sqrMagnitude > 3.161284f;
         if (!travelling)
         {
-            swin = false;
+            windowOpen = false;
             if (!MoveGoal.Has)
                 stuckLvl = 0;
             return;
         }
 
-        if (!swin)
+        if (!windowOpen)
         {
-            swin = true;
-            swinT = now;
-            swinPos = Pos;
+            windowOpen = true;
+            windowStart = now;
+            windowPos = Pos;
             return;
         }
         // Progress is sampled in 1.1 s windows. Under 1.524 m of movement in a window raises the
         // level: 1 toggles climbing and detours sideways, 2 leaps, 3 detours away from the last
         // heading, and 4 teleports and starts over.
-        if (now - swinT < 1.1f)
+        if (now - windowStart < 1.1f)
             return;
 
-        float progress = Vec.Distance(Pos, swinPos);
-        swinT = now;
-        swinPos = Pos;
+        float progress = Vec.Distance(Pos, windowPos);
+        windowStart = now;
+        windowPos = Pos;
         if (progress > 1.5239999f)
         {
             stuckLvl = 0;
@@ -1875,7 +1874,7 @@ public class Spider
 
     public Quaternion Rot => Quaternion.LookRotation(Fwd, Up);
 
-    public float RestHeight => Skeleton.Body.z * S;
+    public float RestHeight => Skeleton.Body.z * Scale;
 
     public StateDef PostureState => States.ById(StateId);
 
@@ -2015,7 +2014,7 @@ public class Spider
         {
             Piece piece = Model.Pieces[i];
             Vec origin, axis, up;
-            float scale = S;
+            float scale = Scale;
             switch (piece.Kind)
             {
                 case PieceKind.Leg:
